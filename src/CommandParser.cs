@@ -1153,7 +1153,9 @@ namespace Wintermute
                     Boolean parsedOK = true;
                     for (int i = 1; i < SplitParms.Count; i++)
                     {
-                        parsedOK &= new FlowCondition(SplitParms[i],TargetZone).IsFunctional;
+                        FlowCondition probe = new FlowCondition(SplitParms[i],TargetZone);
+                        parsedOK &= probe.IsFunctional;
+                        probe.Deactivate();
                     }
                     if (parsedOK)
                     { 

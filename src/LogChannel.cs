@@ -51,13 +51,13 @@ namespace Wintermute
             return NewLogs.CompareTo(other.NewLogs);
         }
 
-        public string Alias => Parent.Alias;
+        public string Alias => Parent?.Alias ?? "";
 
         public string Size
         {
             get
             {
-                if (Parent.GetType() == typeof(Group)) return ((Group)Parent).Size.ToString();
+                if (Parent?.GetType() == typeof(Group)) return ((Group)Parent).Size.ToString();
                 else return "";
             }
         }

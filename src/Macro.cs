@@ -152,7 +152,7 @@ namespace Wintermute
             return true;
         }
 
-        public bool Start(int startAt)
+        public bool Start(int startAt = 0)
         {
             if (IsRunning) return false;
 

@@ -6,7 +6,7 @@ namespace Wintermute
 	[SupportedOSPlatform("windows")]
 	internal class NodeCommand : BaseUDPCommand
     {
-        public NodeCommand(NetworkNode node, string command, bool tcp, int addcr, bool parseWildcards)
+        public NodeCommand(NetworkNode node, string command, bool tcp, int addcr, bool parseWildcards = false)
         {
             this.Node = node;
 

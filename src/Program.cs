@@ -14,9 +14,6 @@ namespace Wintermute
         static void Main()
         {
             Application.EnableVisualStyles();
-            // GDI-scaled DPI handling scales the whole form instead of relaying out controls per
-            // monitor DPI.
-            Application.SetHighDpiMode(HighDpiMode.DpiUnawareGdiScaled);
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new Form1());
         }

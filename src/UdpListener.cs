@@ -154,7 +154,7 @@ namespace Wintermute
 				if (b[i+2] != 0 || b[i+3] != 0) return false;
 				int addressLength = i;
 				while (b[addressLength - 1] == 0) { addressLength--; }
-				List<string> addressParts = Utils.DivideCommand(Encoding.UTF8.GetString(b[1..addressLength]), "/", true);
+				List<string> addressParts = Utils.DivideCommand(Encoding.UTF8.GetString(b, 1, addressLength - 1), "/", true);
 				if (addressParts[0].ToLower() != "wintermute" || addressParts.Count != 2) return false;
 				if (Utils.TryParseVariable(addressParts[1].Replace('/', '.'), out Variable? v))
 				{
@@ -163,7 +163,7 @@ namespace Wintermute
 						//strip the trailing padding
 						int max = b.Length;
 						while (b[max - 1] == 0) { max--; }
-						v.Set(Encoding.UTF8.GetString(b[(i+4)..max]), false);
+						v.Set(Encoding.UTF8.GetString(b, i + 4, max - (i + 4)), false);
 					}
 					else if (b[i + 1] == 'i')
 					{

@@ -5,7 +5,7 @@ namespace Wintermute
 	[SupportedOSPlatform("windows")]
 	internal static class Utils
 	{
-		public static List<string> DivideCommand(string command, string delimit, bool onlyFirst)
+		public static List<string> DivideCommand(string command, string delimit, bool onlyFirst = false)
 		{
 			List<string> res = new List<string>();
 			int d;
