@@ -41,10 +41,14 @@ namespace Wintermute.Tests
             }
         }
 
-        /// <summary>Makes sure the window runs, and runs a command as the local parser does.</summary>
+        /// <summary>
+        /// Makes sure the window runs behind a good licence, which only a test sets, and runs a
+        /// command as the local parser does.
+        /// </summary>
         internal static void Run(string command)
         {
             _ = Window;
+            LicenceServer.GoodLicence = true;
             LocalCommandParser.RunCommandSync(command);
         }
 
