@@ -342,7 +342,7 @@ namespace Wintermute
 			using StreamWriter sw = new StreamWriter(Application.UserAppDataPath + name, false);
 			while (SetupCommands.TryDequeue(out string? com))
 			{
-				if (com.Trim().ToLower() != "setup_end:")
+				if (!com.Trim().ToLower().StartsWith("setup_end:"))
 				{
 					sw.WriteLine(com);
 				}

@@ -63,7 +63,7 @@ namespace Wintermute
 				}
 				if (!float.TryParse(parts[1], out float threshold)) return false;
 				if (!TryParseVariable(parts[0], out Variable? v) || !float.TryParse(v.Value, out float f)) return false;
-				return (f > threshold) ^ not;
+				return not ? f < threshold : f > threshold;
 			}
 			else
 			{
