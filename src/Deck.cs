@@ -80,7 +80,7 @@ namespace Wintermute
                 Color keyColour = Color.FromName(colour);
                 // Color.FromName gives an all-zero ARGB colour for an unrecognised name, so such
                 // names are rejected. Key numbers at or beyond TotalKeys are also rejected.
-                if (keyColour.Equals(Color.FromArgb(0)) || key >= TotalKeys) return false;
+                if (keyColour.ToArgb() == 0 || key >= TotalKeys) return false;
 
                 // Test if alias
                 if (AliasedKeys.TryGetValue(text, out string? value)) text = value;

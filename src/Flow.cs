@@ -70,7 +70,7 @@ namespace Wintermute
                 // Unknown names give an all-zero colour, which is skipped; GetColorName then
                 // normalises spelling and case to the Color property name.
                 Color col = Color.FromName(item);
-                if (!col.Equals(Color.FromArgb(0)))
+                if (col.ToArgb() != 0)
                 {
                     ColourNames.Add(GetColorName(col));
                 }

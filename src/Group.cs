@@ -26,7 +26,7 @@ namespace Wintermute
             if (args.Count != 2) return false;
             Color c = Color.FromName(args[0]);
             // Unrecognised colour names come back as all-zero ARGB and are rejected.
-            if (c.Equals(Color.FromArgb(0))) return false;
+            if (c.ToArgb() == 0) return false;
 
             // Look for an alias
             List<string> separated = Utils.DivideCommand(args[1], "#", false);
