@@ -116,7 +116,11 @@ namespace Wintermute.Tests
 
         internal Peer(int port)
         {
-            udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+            // Bound beside the program's own listener on the same port: a socket bound to
+            // 127.0.0.1 is the one that receives what is sent there.
+            udp = new UdpClient();
+            udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            udp.Client.Bind(new IPEndPoint(IPAddress.Loopback, port));
             udp.Client.ReceiveTimeout = 5000;
         }
 
