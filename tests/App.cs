@@ -81,9 +81,9 @@ namespace Wintermute.Tests
                 {
                     if (condition()) return true;
                 }
-                catch (InvalidOperationException)
+                catch (Exception)
                 {
-                    // The log was written to while it was read; read it again.
+                    // What was read was being written at the time; read it again.
                 }
                 Thread.Sleep(20);
             }
@@ -91,7 +91,8 @@ namespace Wintermute.Tests
             return false;
         }
 
-        internal static string Log => LogChannel.SysLog.GetText(20000, 5, false);
+        /// <summary>The system log, read on the window's thread as the window reads it.</summary>
+        internal static string Log => OnUi(() => LogChannel.SysLog.GetText(20000, 5, false));
 
         internal static bool Logged(string text, int ms = 5000) => WaitFor(() => Log.Contains(text), ms);
 
@@ -137,8 +138,10 @@ namespace Wintermute.Tests
         /// <summary>Receives until a packet holds the text, so that stray packets are passed over.</summary>
         internal string ReceiveContaining(string text)
         {
+            DateTime end = DateTime.Now.AddSeconds(30);
             string s;
-            do s = Receive(); while (!s.Contains(text));
+            do s = Receive(); while (!s.Contains(text) && DateTime.Now < end);
+            Assert.Contains(text, s);
             return s;
         }
 
