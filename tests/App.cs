@@ -147,6 +147,18 @@ namespace Wintermute.Tests
 
         internal void Send(string text, int port) => Send(Encoding.ASCII.GetBytes(text), port);
 
+        /// <summary>Sends again until its effect is seen, since a new listener takes a moment to bind.</summary>
+        internal void SendUntil(string text, int port, Func<bool> seen) => SendUntil(Encoding.ASCII.GetBytes(text), port, seen);
+
+        internal void SendUntil(byte[] data, int port, Func<bool> seen)
+        {
+            Assert.True(App.WaitFor(() =>
+            {
+                Send(data, port);
+                return App.WaitFor(seen, 300);
+            }));
+        }
+
         internal void Send(byte[] data, int port) => udp.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
 
         public void Dispose() => udp.Dispose();

@@ -168,11 +168,7 @@ namespace Wintermute.Tests
             string path = Application.UserAppDataPath + "/showsetup.txt";
             File.Delete(path);
             using Peer qlab = new(0);
-            Assert.True(App.WaitFor(() =>
-            {
-                qlab.Send("setup_start:", 53001);
-                return UdpListener.WritingSetupCommands;
-            }));
+            qlab.SendUntil("setup_start:", 53001, () => UdpListener.WritingSetupCommands);
 
             qlab.Send("do_reset:\nnew_zone: setupzone|Rooms\nnew_variable: setupzone.v\nsetup_end: showsetup", 53001);
 

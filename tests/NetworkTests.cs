@@ -82,11 +82,7 @@ namespace Wintermute.Tests
             Node sensor = Node.ShowNodes["sensor"];
             using Peer device = new(0);
 
-            Assert.True(App.WaitFor(() =>
-            {
-                device.Send("stat_Overheat", 47031);
-                return App.WaitFor(() => sensor.Status == "Overheat", 300);
-            }));
+            device.SendUntil("stat_Overheat", 47031, () => sensor.Status == "Overheat");
             Assert.True(App.WaitFor(() => App.OnUi(() => sensor.UITreeNode?.BackColor == Color.Orange)), "colour");
             Assert.True(App.OnUi(() => sensor.UITreeNode.Parent.IsExpanded), "expanded");
             Assert.Equal("{127.0.0.1} sensor - Overheat", sensor.UINodeText);
@@ -160,11 +156,7 @@ namespace Wintermute.Tests
             App.Run("node_macroadd: kiosk|pressed::message: kiosk pressed");
             using Peer kiosk = new(0);
 
-            Assert.True(App.WaitFor(() =>
-            {
-                kiosk.Send("pressed", 47051);
-                return App.Logged("User Message : kiosk pressed", 300);
-            }));
+            kiosk.SendUntil("pressed", 47051, () => App.Log.Contains("User Message : kiosk pressed"));
             kiosk.Send("unknown", 47051);
 
             Assert.Contains("/cue/kiosk_unknown/start", master.ReceiveContaining("kiosk_unknown"));
@@ -214,11 +206,7 @@ namespace Wintermute.Tests
             App.Run("new_variable: oz.real");
             using Peer device = new(0);
 
-            Assert.True(App.WaitFor(() =>
-            {
-                device.Send(Osc("/wintermute/oz/text", 's', Bytes("hello")), 47060);
-                return App.WaitFor(() => App.Variable("oz.text").Value == "hello", 300);
-            }));
+            device.SendUntil(Osc("/wintermute/oz/text", 's', Bytes("hello")), 47060, () => App.Variable("oz.text").Value == "hello");
             device.Send(Osc("/wintermute/oz/whole", 'i', BigEndian(BitConverter.GetBytes(42))), 47060);
             device.Send(Osc("/wintermute/oz/real", 'f', BigEndian(BitConverter.GetBytes(1.5f))), 47060);
             device.Send(Osc("/elsewhere/oz/text", 's', Bytes("ignored")), 47060);
@@ -236,11 +224,7 @@ namespace Wintermute.Tests
             App.Run("new_listenport: 80");
             App.Run("ping_timeout: soon");
             using Peer stranger = new(0);
-            Assert.True(App.WaitFor(() =>
-            {
-                stranger.Send("who am i", 47070);
-                return App.Logged("UDP received from unknown node: 127.0.0.1", 300);
-            }));
+            stranger.SendUntil("who am i", 47070, () => App.Log.Contains("UDP received from unknown node: 127.0.0.1"));
 
             App.Run("ping_ignore: 127.0.0.1");
             Thread.Sleep(300);
@@ -305,11 +289,7 @@ namespace Wintermute.Tests
             using Peer panel = new(0);
             void Send(string command) => panel.Send(command, 47082);
 
-            Assert.True(App.WaitFor(() =>
-            {
-                Send("@wm_echo:hello there");
-                return App.Logged("ECHO: hello there", 300);
-            }));
+            panel.SendUntil("@wm_echo:hello there", 47082, () => App.Log.Contains("ECHO: hello there"));
             Send("@wm_requestsetup:");
             Assert.True(App.Logged("not set up to be a remote or has not been init'd"));
             App.Run("node_remotesetup: rp2|1|2|2");

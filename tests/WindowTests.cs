@@ -12,13 +12,15 @@ namespace Wintermute.Tests
             _ = App.Window;
             Assert.True(App.Logged("A licence name is needed"));
             LicenceServer.GoodLicence = false;
+            string line = "message: typed without a licence " + DateTime.Now.Ticks;
 
-            App.Type("message: typed without a licence");
+            App.Type(line);
 
-            Assert.True(App.Logged("Server Checking Licence Name: message: typed without a licence"));
+            Assert.True(App.Logged("Server Checking Licence Name: " + line));
             Thread.Sleep(300);
             Assert.DoesNotContain("User Message : typed without a licence", App.Log);
             Assert.False(LicenceServer.GoodLicence);
+            Assert.Equal(line, Properties.Settings.Default.LicenceName);
         }
 
         [Fact]
@@ -39,11 +41,7 @@ namespace Wintermute.Tests
             Assert.True(App.WaitFor(() => UdpListener.Listeners.Any(l => l.ListenPort == 53001)));
             using Peer qlab = new(0);
 
-            Assert.True(App.WaitFor(() =>
-            {
-                qlab.Send("message: first from qlab\nmessage: second from qlab", 53001);
-                return App.Logged("User Message : second from qlab", 500);
-            }));
+            qlab.SendUntil("message: first from qlab\nmessage: second from qlab", 53001, () => App.Log.Contains("User Message : second from qlab"));
             Assert.Contains("User Message : first from qlab", App.Log);
         }
 
@@ -170,11 +168,7 @@ namespace Wintermute.Tests
             App.Run("node_buttoncommand: panel|0|1|Go|Red::message: rehearsal button");
             using Peer panel = new(0);
 
-            Assert.True(App.WaitFor(() =>
-            {
-                panel.Send("@wm_runcommand:message: rehearsal button", 47015);
-                return App.Logged("Show mode - button press ignored", 500);
-            }));
+            panel.SendUntil("@wm_runcommand:message: rehearsal button", 47015, () => App.Log.Contains("Show mode - button press ignored"));
             Assert.DoesNotContain("User Message : rehearsal button", App.Log);
 
             CheckBox rehearsal = App.Control<CheckBox>("rehearsalCheck");
