@@ -42,14 +42,20 @@ namespace Wintermute
             UdpListener.IgnoreLocal();
             Deck.Init();
 
-            LicenceServer.GoodLicence = LicenceServer.TestName(Settings.Default.LicenceName);
-            if (!LicenceServer.GoodLicence) LicenceNeeded();
+            TestLicence();
             loopTimer.Start();
         }
 
-        private static void LicenceNeeded()
+        /// <summary>
+        /// Asks the licence server about the saved licence name; until it says yes, commands wait.
+        /// </summary>
+        private static void TestLicence()
         {
-            LogChannel.AddSystemLog("A licence name is needed: type it into the command box", 0, "Sys");
+            LicenceServer.GoodLicence = LicenceServer.TestName(Settings.Default.LicenceName);
+            if (!LicenceServer.GoodLicence)
+            {
+                LogChannel.AddSystemLog("A licence name is needed: type it into the command box", 0, "Sys");
+            }
         }
 
         private void CommandBox_KeyDown(object sender, KeyEventArgs e)
@@ -66,8 +72,7 @@ namespace Wintermute
             {
                 // Until the licence is good, the line is taken as a licence name.
                 LicenceServer.SetName(line);
-                LicenceServer.GoodLicence = LicenceServer.TestName(Settings.Default.LicenceName);
-                if (!LicenceServer.GoodLicence) LicenceNeeded();
+                TestLicence();
             }
         }
 
