@@ -36,11 +36,18 @@ namespace Wintermute
             if (CommandQueue.IsEmpty || working) return;
             working = true;
             // The task keeps dequeuing until the queue is empty, so queued commands run one at a
-            // time in the order they were queued.
+            // time in the order they were queued. A command that throws ends the task, but not
+            // the queue: the next queued command starts a new one.
             Task.Run(() =>
             {
-                while (CommandQueue.TryDequeue(out string? command)) parser.ParseCommand(command, "Local");
-                working = false;
+                try
+                {
+                    while (CommandQueue.TryDequeue(out string? command)) parser.ParseCommand(command, "Local");
+                }
+                finally
+                {
+                    working = false;
+                }
             }
             );
         }

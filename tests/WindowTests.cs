@@ -35,6 +35,18 @@ namespace Wintermute.Tests
         }
 
         [Fact]
+        public void CommandBoxRunsOnAfterACommandThrows()
+        {
+            App.Run("message: licence on");
+
+            App.Type("");
+            Thread.Sleep(300);
+            App.Type("message: after the empty line");
+
+            Assert.True(App.Logged("User Message : after the empty line"));
+        }
+
+        [Fact]
         public void QlabCommandsArriveOnTheListenPort()
         {
             App.Run("message: licence on");
