@@ -1573,10 +1573,10 @@ namespace Wintermute
                 {
                     MidiTrigger newTrig = new MidiTrigger(SplitParms[2]);
 
-                    LogChannel.AddSystemLog("Data: " + BitConverter.ToString(newTrig.Data), 4, "const");
-                    LogChannel.AddSystemLog("Mask: " + BitConverter.ToString(newTrig.Bitmask), 4, "const");
                     if (newTrig.Healthy)
                     {
+                        LogChannel.AddSystemLog("Data: " + BitConverter.ToString(newTrig.Data), 4, "const");
+                        LogChannel.AddSystemLog("Mask: " + BitConverter.ToString(newTrig.Bitmask), 4, "const");
                         if (min.MacroCreate(newTrig, SplitParms[1]))
                         {
                             return new ParseResult(true, "Midi macro added to node - " + SplitParms[0], 3);
@@ -1737,7 +1737,7 @@ namespace Wintermute
                 PortName = "wm_default";
                 TimerName = SplitParms[0];
             }
-            if (!MidiOutNode.PortCollection.TryGetValue(PortName, out MidiOutNode? TargetPort))
+            if (!MidiOutNode.PortCollection.TryGetValue(PortName.ToLower(), out MidiOutNode? TargetPort))
             {
                 return new ParseResult(false, "MIDI Port not found: " + PortName, 0);
             }

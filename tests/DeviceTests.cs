@@ -74,19 +74,22 @@ namespace Wintermute.Tests
             App.Run("midi_noteon: refuseout|17|60|100");
             App.Run("midi_macrocreate: refuseout|bad|on 1 60");
             App.Run("midi_openin: nowhere|no such port");
+            App.Run("midi_openin: wiggler|loopback");
+            App.Run("midi_macrocreate: wiggler|go|wiggle 1");
 
             Assert.True(App.Logged("Error in SYSEX command - refuseout|F0 80 F7 F7"));
             Assert.Contains("Error in LX MSC command - refuseout|jump|1|2", App.Log);
             Assert.Contains("Error in Note on command - refuseout|17|60|100", App.Log);
             Assert.Contains("Couldn't find Midi in node to create Macro", App.Log);
             Assert.Contains("Midi In Port failed to open - no such port", App.Log);
+            Assert.Contains("Bad midi trigger constructor - wiggle 1", App.Log);
         }
 
         [Fact]
         public void AttachedTimerSendsQuarterFrames()
         {
-            App.Run("midi_open: mtcport|loopback");
-            App.Run("midi_attachtimer: mtcport|flow");
+            App.Run("midi_open: MtcPort|loopback");
+            App.Run("midi_attachtimer: MtcPort|flow");
             using MidiListener device = new();
 
             App.Run("timer_start:");
@@ -96,7 +99,7 @@ namespace Wintermute.Tests
 
             Assert.Equal(Enumerable.Range(1, 7), pieces.Select(b => b >> 4));
             Assert.Equal(0, first >> 4);
-            Assert.Contains("flow will output MTC to mtcport", App.Log);
+            Assert.Contains("flow will output MTC to MtcPort", App.Log);
         }
 
         private static Form DeckWindow => App.OnUi(() => Application.OpenForms.Cast<Form>().First(f => f.Text.StartsWith("Stream Deck")));
