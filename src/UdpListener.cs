@@ -198,7 +198,7 @@ namespace Wintermute
 				fail = ip.Equals(MasterNode.Ip) && UseBackup;
 				if (!fail && BackupNode != null)
 				{
-					fail &= ip.Equals(BackupNode.Ip) && !UseBackup;
+					fail = ip.Equals(BackupNode.Ip) && !UseBackup;
 				}
 				if (!fail)
 				{

@@ -110,18 +110,18 @@ namespace Wintermute.Tests
         }
     }
 
-    /// <summary>A UDP socket on 127.0.0.1 standing in for a device, QLab or a remote panel.</summary>
+    /// <summary>A UDP socket on 127.0.0.1, or another loopback address, standing in for a device, QLab or a remote panel.</summary>
     internal sealed class Peer : IDisposable
     {
         private readonly UdpClient udp;
 
-        internal Peer(int port)
+        internal Peer(int port, string address = "127.0.0.1")
         {
             // Bound beside the program's own listener on the same port: a socket bound to
             // 127.0.0.1 is the one that receives what is sent there.
             udp = new UdpClient();
             udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            udp.Client.Bind(new IPEndPoint(IPAddress.Loopback, port));
+            udp.Client.Bind(new IPEndPoint(IPAddress.Parse(address), port));
             udp.Client.ReceiveTimeout = 5000;
         }
 

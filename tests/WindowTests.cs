@@ -47,6 +47,22 @@ namespace Wintermute.Tests
         }
 
         [Fact]
+        public void BackupQlabIsIgnoredWhileTheMasterIsLive()
+        {
+            App.Run("new_master: 127.0.0.71");
+            App.Run("new_backup: 127.0.0.72");
+            using Peer master = new(0, "127.0.0.71"), backup = new(0, "127.0.0.72");
+
+            master.SendUntil("message: from the live master", 53001, () => App.Log.Contains("User Message : from the live master"));
+            backup.Send("message: from the backup", 53001);
+
+            Assert.True(App.Logged("Command ignored from non-live Qlab"));
+            Thread.Sleep(300);
+            Assert.DoesNotContain("User Message : from the backup", App.Log);
+            UdpListener.BackupNode = null;
+        }
+
+        [Fact]
         public void QlabCommandsArriveOnTheListenPort()
         {
             App.Run("message: licence on");
