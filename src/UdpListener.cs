@@ -60,7 +60,8 @@ namespace Wintermute
 					UdpReceiveResult receive = await udp_receiver.ReceiveAsync();
 					if (IsQlab)
 					{
-						ParseQlabCommand(Encoding.UTF8.GetString(receive.Buffer).Trim(), receive.RemoteEndPoint.Address);
+						int ncom = ParseQlabCommand(Encoding.UTF8.GetString(receive.Buffer).Trim(), receive.RemoteEndPoint.Address);
+						if (WritingDebug) WriteDebug(receive.Buffer, ncom);
 					}
 					else if (receive.Buffer[0] == '/' && receive.Buffer.Length % 4 == 0)
 					{
@@ -110,13 +111,7 @@ namespace Wintermute
 					if (IsQlab)
 					{
 						int ncom = ParseQlabCommand(Encoding.ASCII.GetString(receive).Trim(), remoteEP.Address);
-						if (WritingDebug) 
-						{
-							dfs.Write(Encoding.ASCII.GetBytes(receive.Length + " : "));
-							dfs.Write(receive);
-							dfs.Write(Encoding.ASCII.GetBytes(" : parsed  " + ncom));
-							dfs.Write(Encoding.ASCII.GetBytes(Environment.NewLine));
-						}
+						if (WritingDebug) WriteDebug(receive, ncom);
 					}
 					else if (receive[0] == '/' && receive.Length % 4 == 0)
 					{
@@ -135,6 +130,17 @@ namespace Wintermute
 					Thread.Sleep(20);
 				}
 			} while (!responder.CancellationPending);
+		}
+
+		/// <summary>
+		/// Writes one QLab packet to the debug file: its length, its bytes and how many commands it held.
+		/// </summary>
+		private static void WriteDebug(byte[] receive, int ncom)
+		{
+			dfs.Write(Encoding.ASCII.GetBytes(receive.Length + " : "));
+			dfs.Write(receive);
+			dfs.Write(Encoding.ASCII.GetBytes(" : parsed  " + ncom));
+			dfs.Write(Encoding.ASCII.GetBytes(Environment.NewLine));
 		}
 
 		private bool ParseIncomingOSC(byte[] b, IPAddress ip)

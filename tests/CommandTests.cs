@@ -185,19 +185,28 @@ namespace Wintermute.Tests
         }
 
         [Fact]
+        public void DebugFileHoldsQlabPackets()
+        {
+            App.Run("message: licence on");
+            using Peer qlab = new(0);
+            qlab.SendUntil("message: listener up", 53001, () => App.Log.Contains("User Message : listener up"));
+
+            App.Run("debug_start:");
+            qlab.Send("message: packet one", 53001);
+            qlab.Send("debug_end:", 53001);
+
+            Assert.True(App.Logged("Debug Ended"));
+            Assert.Contains("19 : message: packet one : parsed  1", File.ReadAllText(Application.UserAppDataPath + "/debug.txt"));
+        }
+
+        [Fact]
         public void OtherCommandsAnswerInTheLog()
         {
-            string debug = Application.UserAppDataPath + "/debug.txt";
-            File.Delete(debug);
-
             App.Run("message: plain note");
             App.Run("node_socket: lamp|9000|split");
             App.Run("no_such_command: 1");
-            App.Run("debug_start:");
-            App.Run("debug_end:");
 
-            Assert.True(File.Exists(debug));
-            foreach (string line in new[] { "User Message : plain note", "Node Socket is deprecated", "Unidentified command: no_such_command", "Debug Started", "Debug Ended" })
+            foreach (string line in new[] { "User Message : plain note", "Node Socket is deprecated", "Unidentified command: no_such_command" })
             {
                 Assert.True(App.Logged(line), line);
             }
