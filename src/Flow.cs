@@ -60,11 +60,8 @@ namespace Wintermute
         /// <returns>False if fewer than two valid colours were given</returns>
         public static bool Init(DateTime start, int interval, string colourlist)
         {
-            Interval = interval;
-            FlowColours = colourlist;
-            startTime = start;
             List<string> list = Utils.DivideCommand(colourlist, ",", false);
-            ColourNames = new List<string>();
+            List<string> names = new List<string>();
             foreach (string item in list)
             {
                 // Unknown names give an all-zero colour, which is skipped; GetColorName then
@@ -72,15 +69,19 @@ namespace Wintermute
                 Color col = Color.FromName(item);
                 if (col.ToArgb() != 0)
                 {
-                    ColourNames.Add(GetColorName(col));
+                    names.Add(GetColorName(col));
                 }
             }
             // At least two colours are needed so consecutive groups differ; the flow is left
             // untouched on failure.
-            if (ColourNames.Count < 2)
+            if (names.Count < 2)
             {
                 return false;
             }
+            Interval = interval;
+            FlowColours = colourlist;
+            startTime = start;
+            ColourNames = names;
 
             Count = 0;
 
@@ -233,8 +234,10 @@ namespace Wintermute
                         rebuildFlowString += pair.Value.Groups[i].GetFlowTag();
                     }
                 }
-                // Every zone is flagged for a redraw, including zones with nothing new in them.
+                // Every zone and its group row are flagged for a redraw, including zones with
+                // nothing new in them.
                 pair.Value.UIUpdateDue = true;
+                pair.Value.Variables["group"].UIUpdateDue = true;
             }
             FlowString = rebuildFlowString;
         }

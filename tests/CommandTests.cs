@@ -213,6 +213,22 @@ namespace Wintermute.Tests
         }
 
         [Fact]
+        public void RefusedFlowInitLeavesTheFlow()
+        {
+            App.Reset();
+            App.Run("new_showzone: keepzone|1|1");
+            App.Run("flow_init: 18:00|5|Red,Lime,Blue");
+            App.Run("flow_init: 06:00|1|Red");
+            Assert.True(App.WaitFor(() => Flow.AdvanceDebounce == 0, 10000));
+
+            App.Run("flow_advance:");
+
+            Assert.True(App.WaitFor(() => Flow.FlowString != "Red-18:00#0"));
+            Assert.Equal("Lime-18:05#0", Flow.FlowString);
+            Assert.True(App.Logged("Flow Init Failed - 06:00|1|Red"));
+        }
+
+        [Fact]
         public void BadParametersAndMissingTargetsAreLogged()
         {
             App.Run("new_zone: errzone|Test");

@@ -106,6 +106,19 @@ namespace Wintermute.Tests
         }
 
         [Fact]
+        public void GroupRowShowsTheZonesGroup()
+        {
+            App.Reset();
+            App.Run("new_showzone: grouprow|1|1");
+            Variable group = Zone.ShowZones["grouprow"].Variables["group"];
+            Assert.True(App.WaitFor(() => App.OnUi(() => group.UITreeNode?.Text == "group = Empty")));
+
+            App.Run("flow_init: 10:00|5|Red,Blue");
+
+            Assert.True(App.WaitFor(() => App.OnUi(() => group.UITreeNode.Text == "group = Red")));
+        }
+
+        [Fact]
         public void ChatChannelsShowInTheGrid()
         {
             App.Run("new_chat: crew");
