@@ -121,10 +121,9 @@ namespace Wintermute
         /// </summary>
         public void StartAtWithTimeout(DateTime startTime, DateTime timeoutTime)
         {
-            // Frames are dropped and only the time of day is used, so a timeout past midnight
-            // wraps to a small value and counts as late at once.
+            // Frames are dropped. The timeout is the start plus the span, so it counts on past midnight.
             offsetRef = new MTCTime(startTime.Hour, startTime.Minute, startTime.Second, 0).Ticks;
-            timeoutRef = new MTCTime(timeoutTime.Hour, timeoutTime.Minute, timeoutTime.Second, 0).Ticks;
+            timeoutRef = offsetRef + new MTCTime(0, 0, (int)(timeoutTime - startTime).TotalSeconds, 0).Ticks;
             timeRef = MasterClockCounter;
             Paused = false;
             Running = true;

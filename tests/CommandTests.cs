@@ -155,6 +155,11 @@ namespace Wintermute.Tests
             App.Run("zone_timerstart: clockzone");
             Assert.True(zone.ZoneTimer.Running);
             App.Run("zone_timerstart: nozone");
+            App.Run("flow_init: 23:45|10|Teal,Olive");
+            App.Run("flow_clockref: 0");
+            Assert.True(App.WaitFor(() => Flow.AdvanceDebounce == 0, 10000));
+            App.Run("flow_advance:");
+            Assert.True(App.WaitFor(() => Time("[timers]").Contains("clock,23:55:0")), Time("[timers]"));
 
             Assert.True(App.Logged("Syntax error - now"));
             Assert.Contains("Show Zone nozone not found to start timer", App.Log);
