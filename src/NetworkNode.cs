@@ -114,9 +114,8 @@ namespace Wintermute
             {
                 return false;
             }
-            // Valid positions run 0 to x*y-2, so the last cell of a page is never accepted.
-            // Example: 3x2 accepts 0..4.
-            if (page < button_pages && postion < (button_x*button_y)-1)
+            // Valid positions run 0 to x*y-1. Example: 3x2 accepts 0..5.
+            if (page < button_pages && postion < button_x*button_y)
             {
                 NodeButton newButton = new NodeButton(page, postion, command, text, colour, isCue, rehearsalOnly);
                 buttons.Add(newButton);

@@ -260,6 +260,7 @@ namespace Wintermute.Tests
                 { "node_setuifonts: rpanel|20|12|14|10", "remote_setuifonts: 20|12|14|10" },
                 { "node_setuiheights: rpanel|40|80", "remote_setuiheights: 40|80" },
                 { "node_currenttimer: rpanel|foyer", "remote_currenttimer:foyer" },
+                { "node_buttoncue: rpanel|0|5|Five|Blue|cue7", "remote_buttoncue: 0 | 5 | Five | Blue | cue7" },
             };
 
             foreach (KeyValuePair<string, string> s in sent)
@@ -269,10 +270,12 @@ namespace Wintermute.Tests
             }
             App.Run("node_addpage: rpanel|Bad|double|zoneA");
             App.Run("node_addimage: rpanel|bad|/img/bad.png|0,0,10");
+            App.Run("node_buttoncue: rpanel|0|6|Six|Blue|cue8");
 
             Assert.True(App.Logged("Remote node rpanel not found to set page"));
             Assert.Contains("Cannot add page Bad to Remote node rpanel", App.Log);
             Assert.Contains("Cannot add image bad to Remote node rpanel", App.Log);
+            Assert.Contains("Error adding button to rpanel", App.Log);
         }
 
         [Fact]
