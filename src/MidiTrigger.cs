@@ -82,8 +82,7 @@ namespace Wintermute
             }
             else if (type.Contains("pgm") || type.Contains("program"))
             {
-                // Program change has only two bytes, so a data2 argument is out of range for this
-                // array.
+                // Program change has only two bytes, so a data2 argument leaves it unhealthy.
                 Data = new byte[2] { 0xC0, 0x00 };
             }
             else if (type.Contains("on"))
@@ -132,7 +131,7 @@ namespace Wintermute
 
             if (args.Count == 4)
             {
-                if (Int32.TryParse(args[3], out int data2) && data2 >= 0 && data2 < 128)
+                if (Int32.TryParse(args[3], out int data2) && data2 >= 0 && data2 < 128 && Data.Length == 3)
                 {
                     Data[2] = (byte)data2;
                     Bitmask[2] |= 0xFF;

@@ -76,6 +76,7 @@ namespace Wintermute.Tests
             App.Run("midi_openin: nowhere|no such port");
             App.Run("midi_openin: wiggler|loopback");
             App.Run("midi_macrocreate: wiggler|go|wiggle 1");
+            App.Run("midi_macrocreate: wiggler|p2|pgm 1 5 7");
 
             Assert.True(App.Logged("Error in SYSEX command - refuseout|F0 80 F7 F7"));
             Assert.Contains("Error in LX MSC command - refuseout|jump|1|2", App.Log);
@@ -83,6 +84,7 @@ namespace Wintermute.Tests
             Assert.Contains("Couldn't find Midi in node to create Macro", App.Log);
             Assert.Contains("Midi In Port failed to open - no such port", App.Log);
             Assert.Contains("Bad midi trigger constructor - wiggle 1", App.Log);
+            Assert.Contains("Bad midi trigger constructor - pgm 1 5 7", App.Log);
         }
 
         [Fact]
