@@ -2694,7 +2694,7 @@ namespace Wintermute
             }
         }
 
-        //Send a whitelisted command to a remote node - match command name exactly as it appears in whitelist
+        //Send a whitelisted command to a remote node - match command name exactly as it appears in whitelist (the node's command buttons)
         private ParseResult WMRunCommand(NetworkNode node, string prms)
         {
 
@@ -2709,6 +2709,7 @@ namespace Wintermute
             {
                 //Remote commands may be prefixed with %% - if so, drop the prefix
                 if (prms.StartsWith("%%")) { prms = prms.Substring(2, prms.Length - 2); }
+                if (!node.buttons.Exists(b => !b.IsCue && b.Command == prms)) return new ParseResult(false, "Command not whitelisted - " + prms, 0);
 
                 LocalCommandParser.QueueCommand(prms); 
                 return new ParseResult(false, "command triggered - " + prms, 5);

@@ -41,7 +41,7 @@ namespace Wintermute
 
         private bool tcpRunning;
 
-        private readonly List<NodeButton> buttons;
+        internal readonly List<NodeButton> buttons;
         
         private readonly List<NodePage> pages;
 

@@ -296,6 +296,7 @@ namespace Wintermute.Tests
             Send("@wm_requestsetup:");
             Assert.True(App.Logged("not set up to be a remote or has not been init'd"));
             App.Run("node_remotesetup: rp2|1|2|2");
+            App.Run("node_buttoncommand: rp2|0|1|Msg|Blue|live::message: panel command");
             Send("@wm_requestreset:");
             Assert.True(App.Logged("reset requeseted"));
             Send("@wm_requestsetup:");
@@ -304,6 +305,8 @@ namespace Wintermute.Tests
             Assert.Contains("/cue/cue8/start", master.ReceiveContaining("cue8"));
             Send("@wm_runcommand:%%message: panel command");
             Assert.True(App.Logged("User Message : panel command"));
+            Send("@wm_runcommand:%%message: not on a button");
+            Assert.True(App.Logged("Command not whitelisted - message: not on a button"));
             Send("@wm_chat:panelchat|hi from panel");
             Assert.True(App.WaitFor(() => LogChannel.FindChat("panelchat")?.GetText(10, 5, false).Contains("hi from panel") == true));
             Send("@wm_changegroup:Red-10:00|Green|10:30|4");
