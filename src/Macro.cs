@@ -123,6 +123,7 @@ namespace Wintermute
             Abort();
             Events.Add(new MacroEvent(command, 0));    // to allow for running delays before macro is started
             Events.Sort();
+            _newData = true;
         }
 
         public void Clear()
@@ -160,7 +161,9 @@ namespace Wintermute
 
             if (isInstant && startAt == 0)
             {
-                foreach (MacroEvent e in Events) ParseEvent(e);     // fire all commands immediately
+                IsRunning = true;
+                foreach (MacroEvent e in Events) if (IsRunning && doRestart < 0) ParseEvent(e);     // fire all commands immediately, up to a halt or a jump
+                if (IsRunning) { IsRunning = false; if (doRestart >= 0) Start(doRestart); }
                 return true;
             }
 

@@ -131,18 +131,29 @@ namespace Wintermute.Tests
             App.Run("node_macroadd: mac|go|0::message: go early");
             App.Run("node_macroadd: mac|slow|1000::message: slow done");
             App.Run("node_macroadd: mac|cleared::message: cleared ran");
+            App.Run("node_macroadd: mac|halt::message: before halt");
+            App.Run("node_macroadd: mac|halt::#halt");
+            App.Run("node_macroadd: mac|halt::message: after halt");
+            App.Run("node_macroadd: mac|jump::#jump:5");
+            App.Run("node_macroadd: mac|jump::message: after jump");
 
             App.Run("node_macrorun: mac|Go");
             App.Run("node_macrorun: mac|slow");
             App.Run("node_macrostop: mac|slow");
             App.Run("node_macroclear: mac|cleared");
             App.Run("node_macrorun: mac|cleared");
+            App.Run("node_macrorun: mac|halt");
+            App.Run("node_macrorun: mac|jump");
 
             Assert.True(App.Logged("User Message : go late"));
             Assert.True(App.Log.IndexOf("User Message : go early") < App.Log.IndexOf("User Message : go late"));
             Thread.Sleep(1200);
             Assert.DoesNotContain("User Message : slow done", App.Log);
             Assert.DoesNotContain("User Message : cleared ran", App.Log);
+            Assert.Contains("User Message : before halt", App.Log);
+            Assert.DoesNotContain("User Message : after halt", App.Log);
+            Assert.Contains("Can't start event jumppast last event", App.Log);
+            Assert.DoesNotContain("User Message : after jump", App.Log);
             Assert.Contains("Node mac stopped Macro slow", App.Log);
         }
 
