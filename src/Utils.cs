@@ -48,6 +48,7 @@ namespace Wintermute
 				{
 					parts = DivideCommand(s, "^", false);
 				}
+				if (parts.Count != 2) return false;
 				return TryParseVariable(parts[0], out Variable? v) && (v.Contains(parts[1].ToLower()) ^ not);
 			}
 			else if (s.Contains('>') || s.Contains('<'))
@@ -61,7 +62,7 @@ namespace Wintermute
 				{
 					parts = DivideCommand(s, ">", false);
 				}
-				if (!float.TryParse(parts[1], out float threshold)) return false;
+				if (parts.Count != 2 || !float.TryParse(parts[1], out float threshold)) return false;
 				if (!TryParseVariable(parts[0], out Variable? v) || !float.TryParse(v.Value, out float f)) return false;
 				return not ? f < threshold : f > threshold;
 			}

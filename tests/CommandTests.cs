@@ -52,7 +52,7 @@ namespace Wintermute.Tests
                 { "rules.level<3", false }, { "rules.level<4", true }, { "rules.level>3", false }, { "rules.level>2", true },
                 { "rules.level!=3", false }, { "rules.level=!4", true }, { "RULES.LEVEL=3", true }, { "rules.level>high", false },
                 { "rules.tags^blue", true }, { "rules.tags!^blue", false }, { "rules.tags^!green", true },
-                { "rules.level[0]=3", false }, { "nozone.level=3", false }, { "rules=", false },
+                { "rules.level[0]=3", false }, { "nozone.level=3", false }, { "rules=", false }, { "rules.level>", false }, { "rules.tags^", false },
                 { "rules.level=3|rules.tags^red", true }, { "rules.level=3|rules.tags^green", false },
             };
 
