@@ -1910,7 +1910,7 @@ namespace Wintermute
             if (SplitParms.Count == 2 && int.TryParse(SplitParms[0], out int TargetPort) && IPAddress.TryParse(SplitParms[1], out IPAddress? TargetAddress) )
             {
                 //Create target port if not done alrerady
-                UdpListener.Listeners.Add(new UdpListener(TargetPort, false));
+                if (!UdpListener.Listeners.Any(l => l.ListenPort == TargetPort)) UdpListener.Listeners.Add(new UdpListener(TargetPort, false));
 
                 //Add a remote node for the remote unit and do the callout for available zones
                 NetworkNode.RemoteBeacon = new NetworkNode("Remote", "Beacon", TargetAddress, TargetPort, false ,false, false, false, false);

@@ -52,7 +52,15 @@ namespace Wintermute
 
 		private async void ResponderAsync(object? sender, DoWorkEventArgs e)
 		{
-			udp_receiver = new UdpClient(ListenPort);
+			try
+			{
+				udp_receiver = new UdpClient(ListenPort);
+			}
+			catch (Exception ex)
+			{
+				LogChannel.AddSystemLog("UDP port errored out: " + ex.Message, 0, "Sys");
+				return;
+			}
 			try
 			{
 				do

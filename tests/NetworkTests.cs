@@ -234,6 +234,12 @@ namespace Wintermute.Tests
             App.Run("new_listenport: 47070");
             App.Run("new_listenport: 80");
             App.Run("ping_timeout: soon");
+            using (UdpClient taken = new() { ExclusiveAddressUse = true })
+            {
+                taken.Client.Bind(new IPEndPoint(IPAddress.Any, 47071));
+                App.Run("new_listenport: 47071");
+                Assert.True(App.Logged("UDP port errored out"));
+            }
             using Peer stranger = new(0);
             stranger.SendUntil("who am i", 47070, () => App.Log.Contains("UDP received from unknown node: 127.0.0.1"));
 
