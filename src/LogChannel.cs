@@ -105,7 +105,7 @@ namespace Wintermute
         public string GetText(int maxLines, int maxLevel, bool resetCounter)
         {
             sb.Clear();
-            for (int i = log.Count - 1, j = 0; i >= 0 && j <= maxLines; i--)
+            for (int i = log.Count - 1, j = 0; i >= 0 && j < maxLines; i--)
             {
                 if (log[i].Level <= maxLevel)
                 {
@@ -133,7 +133,7 @@ namespace Wintermute
         public void ToFile()
         {
             string path = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "/";
-            string file = "Wintermute Log [" + Name + "] " + DateTime.Now.ToString().Replace(":", "").Replace("/", "").Replace(" ", "_") + ".txt";
+            string file = "Wintermute Log [" + Name.Replace(":", "") + "] " + DateTime.Now.ToString().Replace(":", "").Replace("/", "").Replace(" ", "_") + ".txt";
             StreamWriter Log = new StreamWriter(path + file);
             foreach (LogLine line in log) { Log.WriteLine(line.Text); }
             Log.Close();

@@ -400,7 +400,13 @@ namespace Wintermute.Tests
         {
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             Directory.CreateDirectory(desktop);
-            foreach (string old in Directory.GetFiles(desktop, "Wintermute Log [stagechat]*")) File.Delete(old);
+            foreach (string old in Directory.GetFiles(desktop, "Wintermute Log [stagechat]*").Concat(Directory.GetFiles(desktop, "Wintermute Log [Red-10*"))) File.Delete(old);
+            App.Reset();
+            App.Run("new_showzone: cz|1|1");
+            App.Run("flow_init: 10:00|5|Red,Blue");
+            Assert.True(App.WaitFor(() => LogChannel.ChatChannels.Any(c => c.Name == "Red-10:00")));
+            App.Run("write_chat: Red-10:00");
+            Assert.Single(Directory.GetFiles(desktop, "Wintermute Log [Red-1000]*.txt"));
             App.Run("new_chat: stagechat");
             Assert.True(App.WaitFor(() => LogChannel.ChatChannels.Any(c => c.Name == "stagechat")));
             LogChannel chat = LogChannel.FindChat("stagechat");
