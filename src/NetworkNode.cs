@@ -279,7 +279,7 @@ namespace Wintermute
         /// </summary>
         internal bool PortOpen()
         {
-            Socket? socket;
+            Socket? socket = null;
 
             if (IsVirtual)
             {
@@ -299,6 +299,8 @@ namespace Wintermute
                 catch
                 {
                     Status = "Bad Socket";
+                    socket?.Close();
+                    tcpRunning = false;
                     return false;
                 }
             }
@@ -437,26 +439,38 @@ namespace Wintermute
         private async void SendCallback(IAsyncResult ar)
         {
             Socket? client = (Socket?)ar.AsyncState;
-            client.EndSend(ar);
+            try
+            {
+                client.EndSend(ar);
 
-            if (tcpMessageQueue.TryDequeue(out byte[]? data))
-            {
-                client.BeginSend(data, 0, data.Length, 0, SendCallback, client);
-            }
-            else
-            {
-                await Task.Delay(2000);
-                if (tcpMessageQueue.TryDequeue(out byte[]? data1))
+                if (tcpMessageQueue.TryDequeue(out byte[]? data))
                 {
-                    client.BeginSend(data1, 0, data1.Length, 0, SendCallback, client);
+                    client.BeginSend(data, 0, data.Length, 0, SendCallback, client);
                 }
                 else
                 {
-                    client.Shutdown(SocketShutdown.Both);
-                    client.Close();
-                    Status = "Disconnected";
-                    tcpRunning = false;
+                    await Task.Delay(2000);
+                    if (tcpMessageQueue.TryDequeue(out byte[]? data1))
+                    {
+                        client.BeginSend(data1, 0, data1.Length, 0, SendCallback, client);
+                    }
+                    else
+                    {
+                        client.Shutdown(SocketShutdown.Both);
+                        client.Close();
+                        Status = "Disconnected";
+                        tcpRunning = false;
+                        // A message queued while this connection closed opens the next one.
+                        if (!tcpMessageQueue.IsEmpty) _ = PortOpen();
+                    }
                 }
+            }
+            catch
+            {
+                // The peer reset or closed the connection; the next SendTCP reconnects.
+                Status = "Connection Errored Out";
+                client.Close();
+                tcpRunning = false;
             }
         }   
 

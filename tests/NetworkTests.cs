@@ -123,6 +123,46 @@ namespace Wintermute.Tests
         }
 
         [Fact]
+        public void TcpNodeReconnectsAfterThePeerResets()
+        {
+            TcpListener server = new(IPAddress.Loopback, 47041);
+            server.Start();
+            try
+            {
+                App.Run("new_node: resetdev|Device|127.0.0.1|47041|tcp");
+                NetworkNode node = (NetworkNode)Node.ShowNodes["resetdev"];
+                string Read(TcpClient c)
+                {
+                    byte[] buffer = new byte[64];
+                    c.GetStream().ReadTimeout = 5000;
+                    return Encoding.ASCII.GetString(buffer, 0, c.GetStream().Read(buffer, 0, buffer.Length));
+                }
+                TcpClient Accept()
+                {
+                    Task<TcpClient> accept = server.AcceptTcpClientAsync();
+                    Assert.True(accept.Wait(5000));
+                    return accept.Result;
+                }
+
+                App.Run("node_command: resetdev|first");
+                TcpClient client = Accept();
+                Assert.Equal("first", Read(client));
+                client.LingerState = new LingerOption(true, 0);
+                client.Close();
+                App.Run("node_command: resetdev|lost");
+                Assert.True(App.WaitFor(() => node.Status == "Connection Errored Out"));
+                App.Run("node_command: resetdev|again");
+                using TcpClient next = Accept();
+
+                Assert.Equal("again", Read(next));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public void NodeMacrosRunStopAndClear()
         {
             App.Run("new_node: mac|Device|127.0.0.1|47050");
