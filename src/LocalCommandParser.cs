@@ -33,20 +33,30 @@ namespace Wintermute
             CommandQueue.Enqueue(s);
             // Only one drain task should run at a time. While it is running, new commands are only
             // enqueued, and its loop picks them up.
-            if (CommandQueue.IsEmpty || working) return;
-            working = true;
+            lock (CommandQueue)
+            {
+                if (CommandQueue.IsEmpty || working) return;
+                working = true;
+            }
             // The task keeps dequeuing until the queue is empty, so queued commands run one at a
-            // time in the order they were queued. A command that throws ends the task, but not
-            // the queue: the next queued command starts a new one.
+            // time in the order they were queued. The flag is cleared under the lock only when the
+            // queue is seen empty, so a command queued meanwhile is run by this task or starts the
+            // next one. A command that throws ends the task, but not the queue: the next queued
+            // command starts a new one.
             Task.Run(() =>
             {
                 try
                 {
-                    while (CommandQueue.TryDequeue(out string? command)) parser.ParseCommand(command, "Local");
+                    while (working)
+                    {
+                        while (CommandQueue.TryDequeue(out string? command)) parser.ParseCommand(command, "Local");
+                        lock (CommandQueue) working = !CommandQueue.IsEmpty;
+                    }
                 }
-                finally
+                catch
                 {
                     working = false;
+                    throw;
                 }
             }
             );

@@ -39,9 +39,10 @@ namespace Wintermute
 			{
 				if (!CommandQueue.IsEmpty)
 				{
+					// One task sends at a time, so packets leave in the order they were queued.
 					Task.Run(() =>
 					{
-						while (CommandQueue.TryDequeue(out BaseUDPCommand? packet))
+						lock (lockSender) while (CommandQueue.TryDequeue(out BaseUDPCommand? packet))
 						{
 							if (packet.WellFormatted)
 							{
