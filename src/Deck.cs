@@ -91,7 +91,7 @@ namespace Wintermute
                 // pairs reuse one bitmap. Entries are never removed.
                 if (!renderedKeys.TryGetValue(renderKey, out KeyBitmap? keyBitmap))
                 {
-                    Bitmap bmp = new(72, 72, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    using Bitmap bmp = new(72, 72, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                     using Graphics g = Graphics.FromImage(bmp);
                     g.Clear(Color.FromName(colour));
                     // Font size follows label length: 1 character uses 36, up to 4 uses 18,

@@ -64,6 +64,8 @@ namespace Wintermute
         {
             Healthy = true;
 
+            //Set up defaults
+            Bitmask = new byte[3] { 0xF0, 0x00, 0x00 };
             System.Collections.Generic.List<string> args = Utils.DivideCommand(constructor, " ", false);
             if (args.Count < 1 || args.Count > 4)
             {
@@ -71,8 +73,6 @@ namespace Wintermute
                 return;
             }
             
-            //Set up defaults
-            Bitmask = new byte[3] { 0xF0, 0x00, 0x00 };
             // Matched by substring in this order, so "control" is caught as CC before the "on"
             // test, which would also match it.
             string type = args[0].ToLower();

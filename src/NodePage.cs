@@ -26,11 +26,10 @@ namespace Wintermute
             Layout = layout.ToLower();
             Objects = objects;
             Healthy = true;
-            // A null list is accepted only for layout "test". That check uses the raw layout
-            // argument, so "Test" fails.
+            // A null list is accepted only for layout "test", in any case.
             if (Objects == null)
             {
-                if (layout != "test")
+                if (Layout != "test")
                 {
                     Healthy = false;
                     return;

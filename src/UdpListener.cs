@@ -176,7 +176,7 @@ namespace Wintermute
 					{
 						//strip the trailing padding
 						int max = b.Length;
-						while (b[max - 1] == 0) { max--; }
+						while (max > i + 4 && b[max - 1] == 0) { max--; }
 						v.Set(Encoding.UTF8.GetString(b, i + 4, max - (i + 4)), false);
 					}
 					else if (b[i + 1] == 'i')
