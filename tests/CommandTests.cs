@@ -100,6 +100,7 @@ namespace Wintermute.Tests
             App.Run("zone_resetconditions: hall");
 
             Assert.Empty(Flow.GroupQueue);
+            Assert.False(Group.TryParseFlowTag("Nocolour-11:10#2", out _));
             Assert.Empty(Zone.ShowZones["hall"].FlowConditions);
             Assert.True(App.Logged("User Message : else ran"));
             foreach (string line in new[]
