@@ -25,6 +25,22 @@ namespace Wintermute.Tests
 
         private static byte[] BigEndian(byte[] b) => BitConverter.IsLittleEndian ? b.Reverse().ToArray() : b;
 
+        /// <summary>The next connection a TCP node opens to the listener standing in for its device.</summary>
+        private static TcpClient Accept(TcpListener server)
+        {
+            Task<TcpClient> accept = server.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(5000));
+            return accept.Result;
+        }
+
+        private static string Read(TcpClient client)
+        {
+            NetworkStream stream = client.GetStream();
+            stream.ReadTimeout = 5000;
+            byte[] buffer = new byte[64];
+            return Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
+        }
+
         [Fact]
         public void UdpNodesAreSentCommandsAndCues()
         {
@@ -101,14 +117,9 @@ namespace Wintermute.Tests
                 NetworkNode node = (NetworkNode)Node.ShowNodes["tcpdev"];
 
                 App.Run("node_command: tcpdev|hello|addcr");
-                Task<TcpClient> accept = server.AcceptTcpClientAsync();
-                Assert.True(accept.Wait(5000));
-                using TcpClient client = accept.Result;
-                NetworkStream stream = client.GetStream();
-                stream.ReadTimeout = 5000;
-                byte[] buffer = new byte[64];
-                Assert.Equal("hello\r\n", Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)));
-                stream.Write(Bytes("ACK"), 0, 3);
+                using TcpClient client = Accept(server);
+                Assert.Equal("hello\r\n", Read(client));
+                client.GetStream().Write(Bytes("ACK"), 0, 3);
                 Assert.True(App.Logged("User Message : tcp acknowledged"));
                 Assert.Contains("Macro Triggered: ACK", App.Log);
 
@@ -131,28 +142,16 @@ namespace Wintermute.Tests
             {
                 App.Run("new_node: resetdev|Device|127.0.0.1|47041|tcp");
                 NetworkNode node = (NetworkNode)Node.ShowNodes["resetdev"];
-                string Read(TcpClient c)
-                {
-                    byte[] buffer = new byte[64];
-                    c.GetStream().ReadTimeout = 5000;
-                    return Encoding.ASCII.GetString(buffer, 0, c.GetStream().Read(buffer, 0, buffer.Length));
-                }
-                TcpClient Accept()
-                {
-                    Task<TcpClient> accept = server.AcceptTcpClientAsync();
-                    Assert.True(accept.Wait(5000));
-                    return accept.Result;
-                }
 
                 App.Run("node_command: resetdev|first");
-                TcpClient client = Accept();
+                TcpClient client = Accept(server);
                 Assert.Equal("first", Read(client));
                 client.LingerState = new LingerOption(true, 0);
                 client.Close();
                 App.Run("node_command: resetdev|lost");
                 Assert.True(App.WaitFor(() => node.Status == "Connection Errored Out"));
                 App.Run("node_command: resetdev|again");
-                using TcpClient next = Accept();
+                using TcpClient next = Accept(server);
 
                 Assert.Equal("again", Read(next));
             }
