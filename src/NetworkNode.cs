@@ -343,6 +343,8 @@ namespace Wintermute
                         socket.Close();
                         Status = "Disconnected";
                         tcpRunning = false;
+                        // A message queued while this connection closed opens the next one.
+                        if (!tcpMessageQueue.IsEmpty) _ = PortOpen();
                     }
                 }
                 else
