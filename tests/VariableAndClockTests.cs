@@ -4,8 +4,8 @@ using Xunit;
 
 namespace Wintermute.Tests
 {
-    /// <summary>The classes that the build lacked, as the commands run them.</summary>
-    public class BuildGapTests
+    /// <summary>Triggers, flow conditions and logged values on variables, and the master clock, as the commands run them.</summary>
+    public class VariableAndClockTests
     {
         private static int Count(string text) => Regex.Matches(App.Log, Regex.Escape(text)).Count;
 
