@@ -1473,10 +1473,10 @@ namespace Wintermute
             }
             if (SplitParms.Count == 1)
             {
-                MidiInNode NewOut = new MidiInNode("wm_default", SplitParms[0]);
-                if (NewOut.IsOpen)
+                MidiInNode NewIn = new MidiInNode("wm_default", SplitParms[0]);
+                if (NewIn.IsOpen)
                 {
-                    Node.ShowNodes.TryAdd(NewOut.Name.ToLower(), NewOut);
+                    Node.ShowNodes.TryAdd(NewIn.Name.ToLower(), NewIn);
                     return new ParseResult(true, "Midi In Port opened - " + SplitParms[0], 3);
                 }
                 return new ParseResult(false, "Midi In Port failed to open - " + SplitParms[0], 0);
@@ -1955,14 +1955,14 @@ namespace Wintermute
         {
             //Set up remotes - parse parameters
             List<string> SplitParms = Utils.DivideCommand(prms, "|", false);
-            if (SplitParms.Count == 4 && int.TryParse(SplitParms[1], out int ListenPort) && int.TryParse(SplitParms[2], out int screenIndex) && int.TryParse(SplitParms[3], out int tryConnects))
+            if (SplitParms.Count == 4 && int.TryParse(SplitParms[1], out int buttonPages) && int.TryParse(SplitParms[2], out int buttonX) && int.TryParse(SplitParms[3], out int buttonY))
             {
                 if (Node.ShowNodes.TryGetValue(SplitParms[0].ToLower(), out Node? targetNode))
                 {
                     if (targetNode is NetworkNode nn)
                     {
                         //As long as the node has been set up as a remote.....
-                        if (nn.SetupAsRemote( ListenPort, screenIndex, tryConnects))
+                        if (nn.SetupAsRemote( buttonPages, buttonX, buttonY))
                         {
                             //Trigger request setup for the node and return success
                             return new ParseResult(true, "Node " + targetNode.Name + " set as remote ", 2);
