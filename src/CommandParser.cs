@@ -865,7 +865,6 @@ namespace Wintermute
         private ParseResult NodeCue(String prms)
         {
             List<String> SplitParms = Utils.DivideCommand(prms, "|", false);
-            NetworkNode nn;
 
             //Two flavours of this command - one directed cue - /cue/target_id/start or cue number and loadAt time
             if (SplitParms.Count == 2)
@@ -873,9 +872,8 @@ namespace Wintermute
                 //Send directed cue command by id
                 if (Node.ShowNodes.TryGetValue(SplitParms[0].ToLower(), out Node? TargetNode))
                 {
-                   if( TargetNode is NetworkNode)
+                   if( TargetNode is NetworkNode nn)
                     {
-                        nn = TargetNode as NetworkNode??default(NetworkNode);
                         UdpSender.QueueCommand(new OscCommand("/cue/" + SplitParms[1] + "/start", nn));
                         return new ParseResult(true, "Node " + SplitParms[0] + " sent OSC Cue " + SplitParms[1], 5);
                     }
@@ -889,9 +887,8 @@ namespace Wintermute
                 {
                     if (Node.ShowNodes.TryGetValue(SplitParms[0].ToLower(), out Node? TargetNode))
                     {
-                        if (TargetNode is NetworkNode)
+                        if (TargetNode is NetworkNode nn)
                         {
-                            nn = TargetNode as NetworkNode ?? default(NetworkNode);
                             UdpSender.QueueCommand(new OscCommand("/cue/" + SplitParms[1] + "/loadAt " + SplitParms[2], nn));
                             UdpSender.QueueDelayedCommand(new OscCommand("/cue/" + SplitParms[1] + "/start", nn), 100);
                             return new ParseResult(true, "Node " + SplitParms[0] + " sent OSC Cue to time " + SplitParms[1], 5);
@@ -910,16 +907,14 @@ namespace Wintermute
         private ParseResult NodeOsc(String prms)
         {
             List<String> SplitParms = Utils.DivideCommand(prms, "|", false);
-            NetworkNode nn;
 
             //Send an arbitrary OSC command to a node
             if (SplitParms.Count == 2)
             {
                 if (Node.ShowNodes.TryGetValue(SplitParms[0].ToLower(), out Node? TargetNode))
                 {
-                    if (TargetNode is NetworkNode)
+                    if (TargetNode is NetworkNode nn)
                     {
-                        nn = TargetNode as NetworkNode ?? default(NetworkNode);
                         OscCommand newCmd = new OscCommand(SplitParms[1], nn);
                         if (newCmd.WellFormatted)
                         {
@@ -2410,9 +2405,9 @@ namespace Wintermute
                         //Try to get the colour from .NET colour names if it's not been aliased
                         ColourValue = Color.FromName(SplitParms[2]);
                     }
-                    int r = (int)((float)ColourValue.R * intensity);
-                    int g = (int)((float)ColourValue.G * intensity);
-                    int b = (int)((float)ColourValue.B * intensity);
+                    int r = (int)(ColourValue.R * intensity);
+                    int g = (int)(ColourValue.G * intensity);
+                    int b = (int)(ColourValue.B * intensity);
 
                     UdpSender.QueueCommand(new NodeCommand(nn, "core-dmx-" + targetChannel + "=" + r, nn.Tcp, 0));
                     UdpSender.QueueCommand(new NodeCommand(nn, "core-dmx-" + (targetChannel + 1) + "=" + g, nn.Tcp, 0));

@@ -154,9 +154,9 @@ namespace Wintermute
         {
             if (Data.Length < 4) return false;
 
-            if (Data[0] != (byte)0xF0) return false;
+            if (Data[0] != 0xF0) return false;
 
-            if (Data[^1] != (byte)0xF7) return false;
+            if (Data[^1] != 0xF7) return false;
 
             for (int i = 1; i < Data.Length - 1; i++) if ((Data[i] & 0x80) != 0) return false;
 

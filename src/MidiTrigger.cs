@@ -153,7 +153,7 @@ namespace Wintermute
                 if (Data == null)
                     return "Broken";
 
-                return (byte)(Data[0] & 0xF0) switch
+                return (Data[0] & 0xF0) switch
                 {
                     0x80 => "Note Off",
                     0x90 => "Note On",

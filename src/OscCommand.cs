@@ -34,13 +34,13 @@ namespace Wintermute
                         if (int.TryParse(com[i], out int intR))
                         {
                             tags += "i";
-                            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(workpacket.AsSpan(length, length + 4 - length), intR);
+                            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(workpacket.AsSpan(length, 4), intR);
                             length += 4;
                         }
                         else if (float.TryParse(com[i], out float floatR))
                         {
                             tags += "f";
-                            System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(workpacket.AsSpan(length, length + 4 - length), floatR);
+                            System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(workpacket.AsSpan(length, 4), floatR);
                             length += 4;
                         }
                         else

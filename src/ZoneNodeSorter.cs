@@ -22,7 +22,7 @@ namespace Wintermute
                 return xn.Name.CompareTo(yn.Name);
             }
 
-            if ((tx.Tag as Macro) is Macro mx && (ty.Tag as Macro) is Macro my) // Both Macros, sort by name
+            if (tx.Tag is Macro mx && ty.Tag is Macro my) // Both Macros, sort by name
             {
                 return mx.DisplayName.CompareTo(my.DisplayName);
             }
@@ -34,7 +34,7 @@ namespace Wintermute
                 return 0;
             }
 
-            else return String.Compare(tx.Text, ty.Text); ;
+            else return String.Compare(tx.Text, ty.Text);
         }
     }
 }
