@@ -638,7 +638,6 @@ namespace Wintermute
             if (int.TryParse(prms, out int CandidatePort))
             {
                 //Don't allow add if already in listeners
-                Boolean InList = false;
                 foreach (UdpListener l in UdpListener.Listeners)
                 {
                     if (CandidatePort == l.ListenPort)
@@ -646,7 +645,7 @@ namespace Wintermute
                         return new ParseResult(false, "Port " + CandidatePort + " already listening", 0);
                     }
                 }
-                if (CandidatePort >= 1024 && !InList)
+                if (CandidatePort >= 1024)
                 {
                     UdpListener.Listeners.Add(new UdpListener(CandidatePort, false));
                     return new ParseResult(true, "Port " + CandidatePort + " listener added", 1);

@@ -145,11 +145,9 @@ namespace Wintermute
             {
                 if (Flow.FlowSetupComplete && channel.StartsWith("#"))
                 {
-                    string n = channel;
-
                     int i;
 
-                    if (int.TryParse(n[1..(n.Length)], out i))
+                    if (int.TryParse(channel[1..], out i))
                     {
                         if (Flow.FindGroupByIndex(i, out Group g))
                         {

@@ -27,25 +27,20 @@ namespace Wintermute
         /// </summary>
         private bool MacroCreate(bool isKeyDown)
         {
-            StreamdeckNode? deckNode = this;
-            if (deckNode is not null)
+            DeckMacro macro = new DeckMacro(isKeyDown, Key);
+            if (isKeyDown)
             {
-                DeckMacro macro = new DeckMacro(isKeyDown, Key);
-                if (isKeyDown)
-                {
-                    macro.AddEvent("return_cue: deckKey" + Key.ToString() + "_down", 0);
-                    deckNode.KeyDownMacro = macro;
+                macro.AddEvent("return_cue: deckKey" + Key.ToString() + "_down", 0);
+                KeyDownMacro = macro;
 
-                }
-                else
-                {
-                    macro.AddEvent("return_cue: deckKey" + Key.ToString() + "_up", 0);
-                    deckNode.KeyUpMacro = macro;
-                }
-                Macros.Add(macro);
-                return true;
             }
-            return false;
+            else
+            {
+                macro.AddEvent("return_cue: deckKey" + Key.ToString() + "_up", 0);
+                KeyUpMacro = macro;
+            }
+            Macros.Add(macro);
+            return true;
         }
 
         /// <summary>
