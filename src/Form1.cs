@@ -6,7 +6,7 @@ namespace Wintermute
 {
     /// <summary>
     /// The main window: the tree of zones and nodes, the system log, the command box and the chat
-    /// channels. Its timer runs the loop that nothing else in the program runs.
+    /// channels. Its timer runs the program's 100 ms loop.
     /// </summary>
     [SupportedOSPlatform("windows")]
     public partial class Form1 : Form
